@@ -71,7 +71,7 @@ namespace DocumentSigner
         {
             if (sourceFileStream == null)
             { 
-                throw new ArgumentNullException(Properties.Resources.SourceStreamCannotBeNull);
+                throw new ArgumentNullException(Resources.SourceStreamCannotBeNull);
             }
 
             // To make sure the stream is readed from the beginning
@@ -98,7 +98,7 @@ namespace DocumentSigner
                     default:
                         // The format enum's name goes into the message; every format other than
                         // Open XML ends here.
-                        throw new DocumentException(string.Format(Properties.Resources.UnsupportedDocumentTypeX, Enum.GetName(typeof(TSBOfficeDocumentFormat), document.DocumentFormat)));
+                        throw new DocumentException(string.Format(Resources.UnsupportedDocumentTypeX, Enum.GetName(typeof(TSBOfficeDocumentFormat), document.DocumentFormat)));
                 }
             }
 
